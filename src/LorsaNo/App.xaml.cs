@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace LorsaNo
+{
+    public partial class App : Application
+    {
+    }
+}

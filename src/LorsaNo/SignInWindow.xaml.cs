@@ -35,6 +35,7 @@ namespace LorsaNo
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
+            Close();
         }
 
         private async void SignInButton_Click(object sender, RoutedEventArgs e)

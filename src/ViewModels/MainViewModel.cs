@@ -40,8 +40,8 @@ namespace LorsaNo.ViewModels
 
         public MainViewModel()
         {
-            _defects = new OpenAiDefectService(progress: new Progress<string>(AppendLog));
-            _testCaseService = new OpenAiTestCaseService(progress: new Progress<string>(AppendLog));
+            _defects = new OpenAiDefectService(logger: new Progress<string>(AppendLog));
+            _testCaseService = new OpenAiTestCaseService(logger: new Progress<string>(AppendLog));
             _masterService = new MasterDataService(ApiBaseUrl);
             _testCaseMasterService = new TestCaseMasterDataService(ApiBaseUrl);
             _loadingTimer = new DispatcherTimer
@@ -108,7 +108,7 @@ namespace LorsaNo.ViewModels
         public string RepoPath
         {
             get => _repoPath;
-            set { _repoPath = value; OnPropertyChanged(nameof(RepoPath)); }
+            set { _repoPath = value; OnPropertyChanged(nameof(RepoPath)); LoadCommand?.RaiseCanExecuteChanged(); }
         }
 
         // Dynamic Projects from API
@@ -285,13 +285,6 @@ namespace LorsaNo.ViewModels
 
                 using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(7));
 
-                var results = await _defects.AnalyzeAsync(Prompt, selectedFiles, DefectMasters, cts.Token);
-                foreach (var d in results)
-                    Defects.Add(d);
-
-                Status = $"Received {Defects.Count} defect(s).";
-                AppendLog(Status);
-
                 // Load masters
                 var companyId = AppSession.Current.SignIn?.CompanyID ?? 0;
                 if (companyId > 0)
@@ -312,6 +305,13 @@ namespace LorsaNo.ViewModels
                     DefectMasters = null;
                     AppendLog("CompanyID missing; skipping GetDefectMasters call.");
                 }
+
+                var results = await _defects.AnalyzeAsync(Prompt, selectedFiles, DefectMasters, cts.Token);
+                foreach (var d in results)
+                    Defects.Add(d);
+
+                Status = $"Received {Defects.Count} defect(s).";
+                AppendLog(Status);
 
                 // Notify UI to refresh tiles
                 DefectsGenerated?.Invoke(Defects.ToList());

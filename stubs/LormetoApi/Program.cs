@@ -67,7 +67,8 @@ public static class Program
                         errors.Add(new { Index = i, Message = "Title is required." });
                     else if (!IsProjectOf(body.CompanyID, d.ProjectID))
                         errors.Add(new { Index = i, Message = $"Project {d.ProjectID} is not a project of company {body.CompanyID}." });
-                    else if (defects.Any(x => x.CompanyID == body.CompanyID && x.Defect.DefectCode == d.DefectCode))
+                    else if (!string.IsNullOrWhiteSpace(d.DefectCode) &&
+                             defects.Any(x => x.CompanyID == body.CompanyID && x.Defect.DefectCode == d.DefectCode))
                         skipped++;
                     else
                     {

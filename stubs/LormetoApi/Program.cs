@@ -72,8 +72,9 @@ public static class Program
                         skipped++;
                     else
                     {
-                        defects.Add((defects.Count + 1, body.CompanyID, d));
-                        ids.Add(defects.Count);
+                        var id = defects.Count + 1;
+                        defects.Add((id, body.CompanyID, d));
+                        ids.Add(id);
                         inserted++;
                     }
                 }
@@ -94,8 +95,9 @@ public static class Program
             lock (store)
             {
                 var id = testCases.Count + 1;
-                testCases.Add((id, $"TC-{id:D5}", body));
-                return Reply(new { TestCaseID = id, TestCaseCode = testCases[^1].Code, body.TestCaseStatusID });
+                var code = $"TC-{id:D5}";
+                testCases.Add((id, code, body));
+                return Reply(new { TestCaseID = id, TestCaseCode = code, body.TestCaseStatusID });
             }
         });
 

@@ -16,7 +16,7 @@ namespace LorsaNo.Views
     public partial class TestCasesWindow : Window
     {
         public ObservableCollection<TestCaseRecord> TestCases { get; }
-        private readonly HttpClient _http = new HttpClient
+        private static readonly HttpClient _http = new HttpClient
         {
             BaseAddress = new Uri(ApiBaseUrl)
         };
@@ -224,7 +224,7 @@ namespace LorsaNo.Views
                             tc.TestCaseID = parsed.Data.TestCaseID;
                             tc.TestCaseCode = parsed.Data.TestCaseCode;
                             tc.TestCaseStatusID ??= parsed.Data.TestCaseStatusID;
-                            tc.IsSelectedForSubmit = true;
+                            tc.IsSelectedForSubmit = false;
                             successCount++;
                         }
                         else

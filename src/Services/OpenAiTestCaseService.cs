@@ -458,7 +458,7 @@ public sealed class OpenAiTestCaseService
             }
         }
 
-        return "[]";
+        return string.Empty;
     }
 
     private static bool TryDeserializeFromObjectOrString(string json, out List<TestCaseRecord>? result)

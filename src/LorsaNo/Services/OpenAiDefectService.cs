@@ -349,7 +349,7 @@ you MUST only use the IDs and names from the provided master tables. Do NOT inve
                 }
             }
 
-            return "[]";
+            return string.Empty;
         }
 
         private static bool TryDeserializeFromObjectOrString(string json, out List<DefectRecord>? result)

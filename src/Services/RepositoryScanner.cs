@@ -48,7 +48,9 @@ namespace LorsaNo.Services
                 if (_ignoreDirs.Contains(dir.Name))
                     continue;
 
-                var child = BuildNode(dir.FullName);
+                FileNode child;
+                try { child = BuildNode(dir.FullName); }
+                catch (Exception ex) when (ex is UnauthorizedAccessException || ex is IOException) { continue; }
                 node.AddChild(child);
             }
 

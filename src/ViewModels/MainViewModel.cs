@@ -479,6 +479,7 @@ namespace LorsaNo.ViewModels
 
                 var response = await _http
                     .GetFromJsonAsync<ServiceResponse<IEnumerable<GetEnvironmentDDLResponse>>>(url);
+                if (projectId != (SelectedProject?.ProjectID ?? 0)) return;
 
                 Environments.Clear();
                 Environments.Add(new GetEnvironmentDDLResponse { EnvironmentID = 0, Text = "Select Environment" });

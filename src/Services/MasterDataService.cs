@@ -64,10 +64,9 @@ namespace LorsaNo.Services
             {
                 return JsonSerializer.Deserialize<T>(body, _jsonOptions);
             }
-            catch
+            catch (JsonException ex)
             {
-                // Let caller decide how to handle invalid JSON
-                return default;
+                throw new InvalidOperationException($"{path}: HTTP {(int)httpResponse.StatusCode} returned an unreadable response. {ex.Message}", ex);
             }
         }
 
@@ -99,7 +98,7 @@ namespace LorsaNo.Services
                 env = await PostAndReadAsync<ServiceResponse<GetDefectMastersResponse>>(FallbackPath, payload, ct);
             }
 
-            // If still null (e.g., invalid JSON / 404 both), surface a clear error
+            // If still null (e.g., 404 or empty body on both), surface a clear error
             if (env == null)
                 throw new InvalidOperationException("GetDefectMasters: no response from API (both routes failed).");
 

@@ -157,9 +157,9 @@ namespace LorsaNo.Services
             {
                 return JsonSerializer.Deserialize<T>(raw, _jsonOptions);
             }
-            catch
+            catch (JsonException ex)
             {
-                return default;
+                throw new InvalidOperationException($"{path}: HTTP {(int)resp.StatusCode} returned an unreadable response. {ex.Message}", ex);
             }
         }
     }

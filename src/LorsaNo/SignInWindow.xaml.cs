@@ -121,8 +121,12 @@ namespace LorsaNo
             }
             catch
             {
-                // If body is not valid JSON
-                return null;
+                // If body is not valid JSON, report the HTTP status instead
+                return new ServiceResponse<SignInResponse>
+                {
+                    Message = $"Sign in failed: HTTP {(int)httpResponse.StatusCode} {httpResponse.ReasonPhrase}",
+                    StatusCode = (int)httpResponse.StatusCode
+                };
             }
         }
 

@@ -62,12 +62,12 @@ namespace LorsaNo
 
             var session = AppSession.Current.SignIn;
             var projectId = _vm.SelectedProject?.ProjectID ?? 0;
-            var evnId = _vm.SelectedEnvironment?.EnvironmentID ?? 0;
+            var envId = _vm.SelectedEnvironment?.EnvironmentID ?? 0;
             var createdBy = session?.UserID ?? 0;
             var reportedBy = session?.UserID ?? 0;
 
             // Pass masters into DefectsWindow; it can resolve names & IDs inside
-            var win = new DefectsWindow(list, masters!, projectId, evnId,createdBy, reportedBy)
+            var win = new DefectsWindow(list, masters!, projectId, envId,createdBy, reportedBy)
             { Owner = this };
             win.ShowDialog();
         }

@@ -166,7 +166,7 @@ public sealed class OpenAiTestCaseService
             ct);
 
         Log($"OpenAI strict pass returned {contentStrict.Length} characters of JSON.");
-        var resultStrict = TryExtractDefects(contentStrict);
+        var resultStrict = TryExtractTestCases(contentStrict);
         Log(resultStrict != null && resultStrict.Count > 0
             ? $"Strict pass produced {resultStrict.Count} test case(s)."
             : "Strict pass returned 0 test cases.");
@@ -221,7 +221,7 @@ public sealed class OpenAiTestCaseService
             ct);
 
         Log($"OpenAI best-effort pass returned {contentRelaxed.Length} characters of JSON.");
-        var resultRelaxed = TryExtractDefects(contentRelaxed);
+        var resultRelaxed = TryExtractTestCases(contentRelaxed);
         Log(resultRelaxed != null && resultRelaxed.Count > 0
             ? $"Best-effort pass produced {resultRelaxed.Count} test case(s)."
             : "Best-effort pass returned 0 test cases.");
@@ -386,7 +386,7 @@ public sealed class OpenAiTestCaseService
 
     // ---- Robust array parser
 
-    private static List<TestCaseRecord>? TryExtractDefects(string content)
+    private static List<TestCaseRecord>? TryExtractTestCases(string content)
     {
         // Direct attempt
         if (TryDeserializeArray(content, out var list)) return list;
@@ -415,12 +415,12 @@ public sealed class OpenAiTestCaseService
                 return false;
             }
 
-            var r1 = JsonSerializer.Deserialize<List<TestCaseRecord>>(
+            var list = JsonSerializer.Deserialize<List<TestCaseRecord>>(
                 json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
-            if (r1 != null)
+            if (list != null)
             {
-                result = r1;
+                result = list;
                 return true;
             }
         }

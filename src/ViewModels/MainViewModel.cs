@@ -23,7 +23,7 @@ namespace LorsaNo.ViewModels
     public sealed class MainViewModel : INotifyPropertyChanged
     {
         // Create these once (e.g., fields or a static HttpClientFactory)
-        private readonly OpenAiDefectService _defects;
+        private readonly OpenAiDefectService _defectService;
         private readonly OpenAiTestCaseService _testCaseService;
         private readonly TestCaseMasterDataService _testCaseMasterService;
         private readonly DispatcherTimer _loadingTimer;
@@ -40,7 +40,7 @@ namespace LorsaNo.ViewModels
 
         public MainViewModel()
         {
-            _defects = new OpenAiDefectService(logger: new Progress<string>(AppendLog));
+            _defectService = new OpenAiDefectService(logger: new Progress<string>(AppendLog));
             _testCaseService = new OpenAiTestCaseService(logger: new Progress<string>(AppendLog));
             _masterService = new MasterDataService(ApiBaseUrl);
             _testCaseMasterService = new TestCaseMasterDataService(ApiBaseUrl);
@@ -306,7 +306,7 @@ namespace LorsaNo.ViewModels
                     AppendLog("CompanyID missing; skipping GetDefectMasters call.");
                 }
 
-                var results = await _defects.AnalyzeAsync(Prompt, selectedFiles, DefectMasters, cts.Token);
+                var results = await _defectService.AnalyzeAsync(Prompt, selectedFiles, DefectMasters, cts.Token);
                 foreach (var d in results)
                     Defects.Add(d);
 

@@ -14,7 +14,7 @@ namespace LorsaNo.Models
         public string PriorityName(int id) => FindName(TestCasePriority, id);
 
         public int StatusId(string? name) => FindId(TestCaseStatus, name);
-        public int priorityId(string? name) => FindId(TestCasePriority, name);
+        public int PriorityId(string? name) => FindId(TestCasePriority, name);
 
 
         private static string FindName(List<SimpleItem> list, int id)

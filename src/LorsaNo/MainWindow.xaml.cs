@@ -67,7 +67,7 @@ namespace LorsaNo
             var reportedBy = session?.UserID ?? 0;
 
             // Pass masters into DefectsWindow; it can resolve names & IDs inside
-            var win = new DefectsWindow(list, masters!, projectId, envId,createdBy, reportedBy)
+            var win = new DefectsWindow(list, masters, projectId, envId,createdBy, reportedBy)
             { Owner = this };
             win.ShowDialog();
         }

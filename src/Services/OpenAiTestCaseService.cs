@@ -375,13 +375,11 @@ public sealed class OpenAiTestCaseService
         }
 
         using var doc = JsonDocument.Parse(respStr);
-        var content = doc.RootElement
+        return doc.RootElement
             .GetProperty("choices")[0]
             .GetProperty("message")
             .GetProperty("content")
             .GetString() ?? "{}";
-
-        return content;
     }
 
     // ---- Robust array parser

@@ -89,7 +89,7 @@ namespace LorsaNo.ViewModels
         }
         private readonly HttpClient _http = new HttpClient
         {
-            BaseAddress = new Uri("https://localhost:7281/") // Your API base
+            BaseAddress = new Uri(ApiBaseUrl) // Your API base
         };
       
         public DefectMasterData DefectMasters { get; private set; }
@@ -213,7 +213,7 @@ namespace LorsaNo.ViewModels
             })
             {
                 var result = dlg.ShowDialog();
-                if (result == System.Windows.Forms.DialogResult.OK)
+                if (result == DialogResult.OK)
                 {
                     RepoPath = dlg.SelectedPath?.Trim();
                     LoadTree(); 
@@ -371,7 +371,7 @@ namespace LorsaNo.ViewModels
                     return;
                 }
 
-                using var cts = new System.Threading.CancellationTokenSource(System.TimeSpan.FromMinutes(7));
+                using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(7));
 
                 // fetch TC masters using the same pattern as defects
                 var companyId = AppSession.Current.SignIn?.CompanyID ?? 0;

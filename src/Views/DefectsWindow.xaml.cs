@@ -179,7 +179,7 @@ namespace LorsaNo.Views
                 };
 
                 var json = JsonSerializer.Serialize(request, jsonOptions);
-                using var content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
+                using var content = new StringContent(json, Encoding.UTF8, "application/json");
 
                 // Adjust path if your controller has route prefix
                 var httpResponse = await _http.PostAsync("LORMETO/Defects/SubmitAIGeneratedDefects", content);

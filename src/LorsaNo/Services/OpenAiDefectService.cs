@@ -264,12 +264,11 @@ you MUST only use the IDs and names from the provided master tables. Do NOT inve
             }
 
             using var doc = JsonDocument.Parse(body);
-            var content = doc.RootElement
+            return doc.RootElement
                 .GetProperty("choices")[0]
                 .GetProperty("message")
                 .GetProperty("content")
                 .GetString() ?? "{}";
-            return content;
         }
 
         // ---------- helpers ----------

@@ -74,14 +74,14 @@ namespace LorsaNo.Services
                 new { companyID = companyId },
                 new JsonSerializerOptions { PropertyNamingPolicy = null });
 
-            var envelope = await PostAndReadAsync<Models.Api.ServiceResponse<GetTestCaseMastersResponse>>(
+            var envelope = await PostAndReadAsync<ServiceResponse<GetTestCaseMastersResponse>>(
                 PrimaryPath,
                 payload,
                 ct);
 
             if (envelope is null)
             {
-                envelope = await PostAndReadAsync<Models.Api.ServiceResponse<GetTestCaseMastersResponse>>(
+                envelope = await PostAndReadAsync<ServiceResponse<GetTestCaseMastersResponse>>(
                     FallbackPath,
                     payload,
                     ct);

@@ -86,7 +86,7 @@ namespace LorsaNo.Views
         /// <summary>
         /// Loads status/priority master list so user can open the grid and pick (API: GetTestCaseMasters).
         /// </summary>
-        private async System.Threading.Tasks.Task LoadTestCaseMastersAsync()
+        private async Task LoadTestCaseMastersAsync()
         {
             if (_companyId <= 0)
             {
@@ -271,7 +271,7 @@ namespace LorsaNo.Views
 
         private SubmitAIGeneratedTestCasesRequest BuildSubmitRequest(TestCaseRecord tc)
         {
-            var req = new SubmitAIGeneratedTestCasesRequest
+            return new SubmitAIGeneratedTestCasesRequest
             {
                 CompanyID = _companyId,
                 ProjectID = _projectId,
@@ -297,8 +297,6 @@ namespace LorsaNo.Views
                     Notes = s.Notes
                 }).ToList() ?? new List<SubmitAIGeneratedTestCaseStepRequest>()
             };
-
-            return req;
         }
 
         private static readonly JsonSerializerOptions JsonOptions = new()
